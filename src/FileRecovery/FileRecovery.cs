@@ -323,7 +323,6 @@ namespace FileRecovery
 			// we don't know which inherited class we might be, so use reflection
 			if (Destination == null)
 				Destination = (Options)Activator.CreateInstance(this.GetType());
-			// OutputTo is not copied here, so a clone keeps its own value or the default.
 			Destination.ReadTimeout = this.ReadTimeout;
 			Destination.MaxSize = this.MaxSize;
 			Destination.MinSize = this.MinSize;
@@ -334,6 +333,7 @@ namespace FileRecovery
 			Destination.SimulateErrorLength = this.SimulateErrorLength;
 			Destination.ShowWelcome = this.ShowWelcome;
 			Destination.WriteRecovery = this.WriteRecovery;
+			Destination.OutputTo = this.OutputTo;
 			return Destination;
 			}
 		}

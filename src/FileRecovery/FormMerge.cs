@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -17,6 +18,9 @@ namespace FileRecovery
         private DataGridViewTextBoxColumn Success;
         private DataGridViewTextBoxColumn Fail;
         private DataGridViewTextBoxColumn Comment;
+        private Results results;
+        private string filename;
+        private string folder;
 
         public FormMerge()
         {
@@ -29,11 +33,20 @@ namespace FileRecovery
         /// </summary>
         public DialogResult ShowDialog(Results Results, string Filename, string Folder)
         {
-            XmlNodeList nl = Results.GetCopies(Filename);
+            results = Results;
+            filename = Filename;
+            folder = Folder;
+            fillGrid();
+            return ShowDialog();
+        }
+
+        private void fillGrid()
+        {
+            XmlNodeList nl = results.GetCopies(filename);
             dataGridView1.Rows.Clear();
-            // Rows are added in one call so row i lines up with node i; an empty node list leaves
-            // the grid empty.
-            dataGridView1.Rows.Add(nl.Count);
+            // Rows are added in one call so row i lines up with node i; Rows.Add throws on a
+            // count of 0, so an empty node list adds none and leaves the grid empty.
+            if (nl.Count > 0) dataGridView1.Rows.Add(nl.Count);
 
             for (int i = 0; i < nl.Count; i++)
             {
@@ -44,9 +57,68 @@ namespace FileRecovery
                 dataGridView1.Rows[i].Cells[2].Value = node.GetAttribute("Failed");
                 // The Comment cell is filled only when the copy is missing from Folder; existing
                 // copies leave it blank.
-                if (!File.Exists(Folder + "\\" + name)) dataGridView1.Rows[i].Cells[3].Value = string.Format("File no longer exists: '{0}\\{1}'", Folder, name);
+                if (!File.Exists(folder + "\\" + name)) dataGridView1.Rows[i].Cells[3].Value = string.Format("File no longer exists: '{0}\\{1}'", folder, name);
             }
-            return ShowDialog();
+        }
+
+        /// <summary>
+        /// Merges the successful ranges of every listed copy into one ".merged" copy, at the same
+        /// offsets, and records it in Results with an Error for each range no copy supplied.
+        /// </summary>
+        private void button1_Click(object sender, EventArgs e)
+        {
+            XmlElement fileNode = results.GetFile(Path.GetFileName(filename));
+            string mergedName = Path.GetFileName(filename) + ".merged";
+            List<Success> ranges = new List<Success>();
+            long size = 0;
+            // The merged copy is skipped by name, so it is never read while it is written.
+            using (FileStream output = new FileStream(folder + "\\" + mergedName, FileMode.Create))
+            {
+                foreach (XmlElement copy in results.GetCopies(fileNode))
+                {
+                    string name = copy.GetAttribute("Name");
+                    if (name == mergedName || !copy.HasAttribute("Succeeded") || !copy.HasAttribute("Failed") || !File.Exists(folder + "\\" + name)) continue;
+                    size = Math.Max(size, long.Parse(copy.GetAttribute("Succeeded")) + long.Parse(copy.GetAttribute("Failed")));
+                    using (FileStream input = File.OpenRead(folder + "\\" + name))
+                        foreach (Success success in results.FindSuccesses(copy))
+                        {
+                            copyRange(input, output, success);
+                            ranges.Add(success);
+                        }
+                }
+                output.SetLength(size);
+            }
+            XmlElement merged = results.GetCopy(fileNode, mergedName, true);
+            ranges.Sort((a, b) => a.from.CompareTo(b.from));
+            // An empty range at the end closes the last gap, up to the size of the largest copy.
+            ranges.Add(new Success(size, 0));
+            long covered = 0, failed = 0;
+            foreach (Success success in ranges)
+            {
+                if (success.from > covered)
+                {
+                    results.RegisterError(merged, covered, success.from - covered);
+                    failed += success.from - covered;
+                }
+                covered = Math.Max(covered, success.to);
+            }
+            results.SetTotals(merged, size - failed, failed);
+            results.Save();
+            fillGrid();
+        }
+
+        private static void copyRange(FileStream input, FileStream output, Success success)
+        {
+            byte[] buffer = new byte[65536];
+            input.Seek(success.from, SeekOrigin.Begin);
+            output.Seek(success.from, SeekOrigin.Begin);
+            for (long left = success.length; left > 0; )
+            {
+                int read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, left));
+                if (read == 0) break;
+                output.Write(buffer, 0, read);
+                left -= read;
+            }
         }
 
 
@@ -87,6 +159,7 @@ namespace FileRecovery
             button1.TabIndex = 4;
             button1.Text = "&Merge";
             button1.UseVisualStyleBackColor = true;
+            button1.Click += new EventHandler(button1_Click);
             dataGridView1.AllowUserToAddRows = false;
             dataGridView1.AllowUserToDeleteRows = false;
             dataGridView1.AllowUserToResizeColumns = false;

@@ -49,6 +49,13 @@ namespace Mitano.Controls
 		[DefaultValue(3), XmlAttribute]
 		public int RecentFilesMaximum { get; set; }
 
+
+		/// <summary>
+		/// Address of the versions file that CheckForNewVersion reads
+		/// </summary>
+		[DefaultValue("http://updates.example/downloads/MitanoVersions.xml?attredirects=0&d=1")]
+		public string VersionsUrl { get; set; }
+
 		#endregion
 		#region Public events
 
@@ -123,6 +130,7 @@ namespace Mitano.Controls
 			this.StoreLocation = StoreLocations.MyDocuments;
 			this.StoreLocationRemovable = StoreLocationsRemovable.Same;
 			this.RecentFilesMaximum = 3;
+			this.VersionsUrl = "http://updates.example/downloads/MitanoVersions.xml?attredirects=0&d=1";
 			this.options = new AppStoreOptions();
 			this.built = new Dictionary<object, AppStoreWriter>();
 
@@ -204,7 +212,7 @@ namespace Mitano.Controls
 			e.Result = null;
 			try
 			{
-				doc.Load("http://updates.example/downloads/MitanoVersions.xml?attredirects=0&d=1");
+				doc.Load(VersionsUrl);
 				string site_name = Path.GetFileNameWithoutExtension(assembly.Location);
 				// select the first version node of this project
 				XmlNode node = doc.SelectSingleNode(string.Format("/Mitano/{0}/Version[1]", site_name));
