@@ -28,7 +28,6 @@ namespace AppStoreExample
 			MenuStrip menu = new MenuStrip();
 			ToolStripMenuItem file = new ToolStripMenuItem("&File");
 			recentFiles = new ToolStripMenuItem("Recent files");
-			recentFiles.Enabled = false;
 			file.DropDownItems.Add(recentFiles);
 			file.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, delegate { Close(); }));
 			menu.Items.Add(file);
