@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.Design;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -21,10 +22,11 @@ namespace FileRecovery.Tests
         private AppStore store;
         private AppBase built;
 
-        private void open()
+        private void open(string name = "FormExample")
         {
             form = new Form();
-            form.Name = "FormExample";
+            form.Name = name;
+            form.Text = "AppStore example";
             MenuStrip menu = new MenuStrip();
             file = new ToolStripMenuItem("&File");
             ToolStripMenuItem recentFiles = new ToolStripMenuItem("Recent files");
@@ -97,6 +99,42 @@ namespace FileRecovery.Tests
             form.Close();
         }
 
+        [Fact]
+        public void UnnamedForm_KeptUnderItsCaption_IsRestoredRunAfterRun()
+        {
+            open("");
+            form.Show();
+            splitter.SplitPosition = 70;
+            for (int run = 1; run <= 2; run++)
+            {
+                form.Close();
+                store.SaveAll();
+                open("");
+                form.Show();
+                Assert.Equal(70, splitter.SplitPosition);
+            }
+            form.Close();
+        }
+
+        [Fact]
+        public void RecentFiles_WithoutAMenu_AreKeptInTheList()
+        {
+            AppBase plain = (AppBase)new AppStore().Build(typeof(AppBase), settings);
+            foreach (string name in new string[] { "a", "b", "a" })
+                plain.State.AddRecentFile(name);
+            Assert.Equal(new string[] { "a", "b" }, plain.State.RecentFiles);
+        }
+
+        [Fact]
+        public void DroppedOnAFormInTheDesigner_TakesTheApplicationsStoreName()
+        {
+            DesignSurface surface = new DesignSurface();
+            surface.BeginLoad(typeof(DesignedApp.DesignedForm));
+            AppStore dropped = new AppStore();
+            ((IDesignerHost)surface.GetService(typeof(IDesignerHost))).Container.Add(dropped);
+            Assert.Equal("DesignedApp", dropped.StoreName);
+        }
+
         /// <summary>
         /// Runs the version check against a versions file holding Value, and returns the
         /// AppNewVersionAvailable arguments, or null when none came within the wait.
@@ -127,4 +165,10 @@ namespace FileRecovery.Tests
             Assert.Null(check(null));
         }
     }
+}
+
+namespace DesignedApp
+{
+    /// <summary>A form of another application, for the designer to load.</summary>
+    public class DesignedForm : Form { }
 }

@@ -49,10 +49,9 @@ namespace FileRecovery.Tests
         }
 
         [Fact]
-        public void SaveAndReload_KeepsFilesCopiesAndErrors()
+        public void SaveAndReload_FromNoFileYet_KeepsFilesCopiesAndErrors()
         {
             string path = Path.Combine(folder, "Results.xml");
-            File.WriteAllText(path, "<FileRecovery/>");
             Results results = new Results();
             results.Filename = path;
             results.RegisterError(results.GetCopy(results.GetFile("a.bin"), "a.bin.1", false), 10, 20);

@@ -36,7 +36,8 @@ namespace FileRecovery
 			{
 			get { return filename; }
 			// A file that cannot be loaded or parsed resets the document to an empty root and
-			// clears filename, so Save afterwards does nothing rather than overwrite it.
+			// clears filename, so Save afterwards does nothing rather than overwrite it. A file
+			// that does not exist yet keeps its name, so Save creates it.
 			set
 				{
 				try
@@ -47,7 +48,7 @@ namespace FileRecovery
 				catch
 					{
 					results.LoadXml("<FileRecovery/>");
-					filename = "";
+					filename = File.Exists(value) ? "" : value;
 					}
 				return;
 				}
@@ -55,7 +56,7 @@ namespace FileRecovery
 
 		public void Save()
 			{
-			// Nothing is written until a file has loaded successfully through Filename.
+			// Nothing is written until Filename has loaded a file or named a new one.
 			if (!string.IsNullOrEmpty(filename))
 				results.Save(filename);
 			}

@@ -135,9 +135,10 @@ namespace Mitano.Controls
 			this.built = new Dictionary<object, AppStoreWriter>();
 
 			// The drive letter of the executable decides once, at construction, whether the
-			// removable-drive store rules in getStore apply.
-			DriveInfo di = new DriveInfo(Directory.GetDirectoryRoot(Application.ExecutablePath).Substring(0, 1));
-			isRemovable = di.DriveType == DriveType.Removable;
+			// removable-drive store rules in getStore apply; a network share (\\server\share) has
+			// no drive letter and is never removable.
+			string root = Directory.GetDirectoryRoot(Application.ExecutablePath);
+			isRemovable = !root.StartsWith(@"\\") && new DriveInfo(root.Substring(0, 1)).DriveType == DriveType.Removable;
 		}
 
 		public AppStore(System.ComponentModel.IContainer Container)
@@ -324,7 +325,8 @@ namespace Mitano.Controls
 				case StoreLocations.ApplicationFolder:
 					return Path.GetDirectoryName(Application.ExecutablePath);
 				case StoreLocations.ApplicationRoot:
-					return Directory.GetDirectoryRoot(Application.ExecutablePath).Substring(0, 2);
+					// The drive ("C:") or, for a network share, the share itself.
+					return Directory.GetDirectoryRoot(Application.ExecutablePath).TrimEnd('\\');
 				case StoreLocations.MyDocuments:
 					return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 				case StoreLocations.ApplicationData:
@@ -385,8 +387,9 @@ namespace Mitano.Controls
 						if (baseComponent is ContainerControl)
 						{
 							ContainerControl = (ContainerControl)baseComponent;
-							// At design time the store name defaults to the assembly name.
-							StoreName = Assembly.GetExecutingAssembly().GetName().Name;
+							// At design time the store name defaults to the first part of the designed
+							// form's namespace, the application's own name rather than this library's.
+							StoreName = designer.RootComponentClassName.Split('.')[0];
 						}
 					}
 				}
@@ -563,6 +566,13 @@ namespace Mitano.Controls
 
 		public void AddRecentFile(string Name)
 		{
+			// As in buildRecentFiles, without a recent-files item in a menu only the list is kept.
+			if (appStore.RecentFiles == null || !(appStore.RecentFiles.OwnerItem is ToolStripMenuItem))
+			{
+				RecentFiles.Remove(Name);
+				RecentFiles.Insert(0, Name);
+				return;
+			}
 			// check to see if in list
 			int offset = RecentFiles.IndexOf(Name);
 			if (offset >= 0)
@@ -656,7 +666,8 @@ namespace Mitano.Controls
 
 		public FormState(Form Form)
 		{
-			this.Name = Form.Name;
+			// Stored under the same name that State keys it by, the caption when Name is empty.
+			this.Name = string.IsNullOrEmpty(Form.Name) ? Form.Text : Form.Name;
 		}
 
 		public FormState(string Name, FormWindowState WindowState, int Top, int Left, int Width, int Height, string Splitters)
