@@ -139,7 +139,7 @@ namespace FileRecovery
             button1 = new Button();
             dataGridView1 = new DataGridView();
             Filename = new DataGridViewTextBoxColumn();
-            this.Success = new global::System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.Success = new DataGridViewTextBoxColumn();
             Fail = new DataGridViewTextBoxColumn();
             Comment = new DataGridViewTextBoxColumn();
             ((ISupportInitialize)(dataGridView1)).BeginInit();
@@ -182,7 +182,7 @@ namespace FileRecovery
             Filename.Name = "Filename";
             Filename.ReadOnly = true;
             Filename.Width = 74;
-            this.Success.AutoSizeMode = global::System.Windows.Forms.DataGridViewAutoSizeColumnMode.AllCells;
+            this.Success.AutoSizeMode = DataGridViewAutoSizeColumnMode.AllCells;
             this.Success.HeaderText = "Succeeded";
             this.Success.Name = "Success";
             this.Success.ReadOnly = true;
