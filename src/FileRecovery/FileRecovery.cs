@@ -50,7 +50,6 @@ namespace FileRecovery
 					results.LoadXml("<FileRecovery/>");
 					filename = File.Exists(value) ? "" : value;
 					}
-				return;
 				}
 			}
 
@@ -223,7 +222,7 @@ namespace FileRecovery
 			{
 			List<Success> result = new List<Success>();
 			long expectedNextError = 0;
-			long thisError = 0;
+			long length = 0;
 			long errorOffsetThis;
 			foreach (XmlNode error in GetErrors(Node))
 				{
@@ -234,15 +233,15 @@ namespace FileRecovery
 				// This is the gap length between the end of the previous error and the start of
 				// this one. For example, with errors at 100+50 and 200+10, the successes are
 				// 0..100 and 150..200.
-				thisError = errorOffsetThis - expectedNextError;
-				if (thisError > 0)
-					result.Add(new Success(expectedNextError, thisError));
+				length = errorOffsetThis - expectedNextError;
+				if (length > 0)
+					result.Add(new Success(expectedNextError, length));
 				expectedNextError = errorOffsetThis + getLong(error, "Length");
 				}
 			// if the file is smaller, this won't do anything
-			thisError = getLong(Node, "Succeeded") + getLong(Node, "Failed");
-			if (expectedNextError < thisError)
-				result.Add(new Success(expectedNextError, thisError - expectedNextError));
+			length = getLong(Node, "Succeeded") + getLong(Node, "Failed");
+			if (expectedNextError < length)
+				result.Add(new Success(expectedNextError, length - expectedNextError));
 			return result;
 			}
 
