@@ -220,7 +220,7 @@ namespace Mitano.Controls
 				if (node == null) return;
 				// Versions are compared as Major + Minor/100, e.g. 1.5 becomes 1.05 and 1.12
 				// becomes 1.12, so a minor of 100 or more would overlap the next major.
-				double current = assembly.GetName().Version.Major + (double)assembly.GetName().Version.Minor / 100.0;
+				double current = assembly.GetName().Version.Major + assembly.GetName().Version.Minor / 100.0;
 				string Latest = ((XmlElement)node).GetAttribute("Value");
 				string[] v = Latest.Split('.');
 				// The published Value must have at least two dot-separated numeric parts;
@@ -362,7 +362,7 @@ namespace Mitano.Controls
 		{
 			if (Object == null) return;
 			// The using block disposes the writer even if serialization throws.
-			using (XmlWriter xr = Writer)
+			using (Writer)
 			{
 				XmlSerializer ser = new XmlSerializer(Object.GetType());
 				ser.Serialize(Writer, Object);
@@ -518,7 +518,7 @@ namespace Mitano.Controls
 				// drop-down, in the same order as the RecentFiles list.
 				int offset = o.DropDownItems.IndexOf(appStore.RecentFiles) + 1;
 				foreach (string Name in RecentFiles)
-					addMenuItem((ToolStripMenuItem)appStore.RecentFiles.OwnerItem, new ToolStripMenuItem(Name, null, new EventHandler(RecentFile_Click)), offset++);
+					addMenuItem(o, new ToolStripMenuItem(Name, null, new EventHandler(RecentFile_Click)), offset++);
 				checkLimit();
 				// The separator closes the block of recent file items.
 				addMenuItem(o, new ToolStripSeparator(), offset);
